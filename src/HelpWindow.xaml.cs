@@ -65,6 +65,6 @@ public partial class HelpWindow : Window
 
     private void OnTermsClicked(object sender, RoutedEventArgs e)
     {
-        new UsageTermsWindow(readOnly: false) { Owner = this }.ShowDialog();
+        new UsageTermsWindow(requireAcceptance: false) { Owner = this }.ShowDialog();
     }
 }

@@ -419,6 +419,59 @@ public static class CleanupAnalyzer
 
 // ------------------------------------------------------------------ records
 
+/// <summary>
+/// Safe items may be deleted, Review items are looked at with the user, and Explain items are
+/// explained, never deleted.
+/// </summary>
+public enum CleanupSafety
+{
+    Safe,
+    Review,
+    Explain,
+}
+
+/// <summary>How FolderCleaner removes an item; Empty deletes the contents of each location.</summary>
+public enum CleanMethod
+{
+    Empty,
+    StopServicesThenEmpty,
+    DeliveryOptimization,
+    RecycleBin,
+    DiskCleanup,
+}
+
+public sealed class CleanupItem
+{
+    public required string Name { get; init; }
+    public CleanupSafety Safety { get; init; }
+    /// <summary>
+    /// Paths with the placeholders that Expand replaces; the last part may be a pattern.
+    /// </summary>
+    public required string[] Locations { get; init; }
+    public string What { get; init; } = "";
+    public string HowToClean { get; init; } = "";
+    public CleanMethod Method { get; init; }
+    public string[] Services { get; init; } = Array.Empty<string>();
+    public string CleanNote { get; init; } = "";
+    public string DiskCleanupHandler { get; init; } = "";
+    /// <summary>Files modified within this many days are kept; 0 keeps none.</summary>
+    public int KeepNewerThanDays { get; init; }
+
+    /// <summary>Only Safe items are cleaned from here.</summary>
+    public bool CanClean => Safety == CleanupSafety.Safe;
+}
+
+public sealed class CleanupResult
+{
+    public required CleanupItem Item { get; init; }
+    public long Bytes { get; init; }
+    public long Files { get; init; }
+    /// <summary>The expanded locations that exist on this machine.</summary>
+    public required List<string> Found { get; init; }
+    /// <summary>Some of it could not be read, so Bytes is a lower bound.</summary>
+    public bool Partial { get; init; }
+}
+
 internal readonly record struct RawEntry(string Name, long Length,
     FileAttributes Attributes, DateTime Modified)
 {

@@ -13,6 +13,15 @@ public sealed class CompareRow
     public ChangeKind Kind { get; init; }
 }
 
+/// How a folder differs between the two measurements.
+public enum ChangeKind
+{
+    Grown,
+    Shrunk,
+    New,
+    Removed,
+}
+
 public sealed class CompareReport
 {
     /// Whether both measurements were taken of the same root path.

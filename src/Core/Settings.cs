@@ -86,3 +86,10 @@ public sealed class Settings
         }
     }
 }
+
+/// The colour scheme; each value has a matching UI/Palette.<name>.xaml.
+public enum AppTheme
+{
+    Dark,
+    Light,
+}
