@@ -407,3 +407,16 @@ public sealed class DriveRow
         catch (System.UnauthorizedAccessException) { return System.Array.Empty<System.IO.DriveInfo>(); }
     }
 }
+
+/// <summary>One saved measurement in the list of them, from its header alone.</summary>
+public sealed class MeasurementRow
+{
+    public required SnapshotInfo Info { get; init; }
+
+    public string Root => Info.RootPath;
+    public string Machine => Info.FromThisPc ? Info.Machine + " (this PC)" : Info.Machine;
+    public string Taken => Format.Date(Info.TakenAt);
+    public string Size => Format.Bytes(Info.TotalSize);
+    public string Files => Format.Count(Info.TotalFiles);
+    public string FileSize => Format.Bytes(Info.FileSize);
+}
