@@ -68,7 +68,7 @@ public static class FolderCleaner
         var profile = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
         foreach (var location in item.Locations.SelectMany(CleanupAnalyzer.Expand))
         {
-            if (!IsTarget(location)) continue;
+            if (!IsTarget(location, profile)) continue;
             // Outside the own profile only an elevated process may delete.
             if (elevated || IsUnder(location, profile)) plan.Targets.Add(location);
             else plan.NeedsAdmin.Add(location);
@@ -80,7 +80,7 @@ public static class FolderCleaner
     /// An existing location that is no link, no drive root and no bare special folder; a pattern
     /// location when its parent folder holds a match.
     /// </summary>
-    private static bool IsTarget(string location)
+    private static bool IsTarget(string location, string profile)
     {
         var name = Path.GetFileName(location);
         if (Glob.IsPattern(name))
@@ -108,7 +108,6 @@ public static class FolderCleaner
         var full = Path.TrimEndingDirectorySeparator(Path.GetFullPath(location));
         if (Same(full, Path.TrimEndingDirectorySeparator(Path.GetPathRoot(full) ?? ""))) return false;
 
-        var profile = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
         var special = new[]
         {
             Environment.GetFolderPath(Environment.SpecialFolder.Windows),
