@@ -7,10 +7,13 @@ public class CleanupTests
     private static CleanupItem Item(int keepNewerThanDays = 0, params string[] locations) =>
         new() { Name = "test", Safety = CleanupSafety.Safe, Locations = locations, KeepNewerThanDays = keepNewerThanDays };
 
+    /// Inside the user's profile, where Plan lets a process that is not elevated delete.
+    private static TempTree InProfile() => new(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile));
+
     [Fact]
     public void Measure_counts_a_folder_a_file_and_a_pattern_and_skips_what_is_missing()
     {
-        using var t = new TempTree();
+        using var t = InProfile();
         t.File("cache/a.bin", 100);
         t.File("cache/deep/b.bin", 200);
         t.File("MEMORY.DMP", 50);
@@ -29,7 +32,7 @@ public class CleanupTests
     [Fact]
     public void Plan_targets_existing_locations_but_no_link_and_no_missing_one()
     {
-        using var t = new TempTree();
+        using var t = InProfile();
         var cache = t.Dir("cache");
         t.File("explorer/thumbcache_1.db", 10);
         var link = t.Link("linked", cache);
@@ -45,7 +48,7 @@ public class CleanupTests
     [Fact]
     public void Clean_empties_the_target_removes_links_as_links_and_counts_what_went()
     {
-        using var t = new TempTree();
+        using var t = InProfile();
         var target = t.Dir("target");
         t.File("target/a.bin", 100);
         t.File("target/sub/deeper/b.bin", 200);
@@ -71,7 +74,7 @@ public class CleanupTests
     [Fact]
     public void Clean_keeps_new_files_and_the_folders_that_hold_them()
     {
-        using var t = new TempTree();
+        using var t = InProfile();
         var target = t.Dir("logs");
         var old = DateTime.Now.AddDays(-30);
         t.File("logs/old.log", 100, old);
@@ -91,7 +94,7 @@ public class CleanupTests
     [Fact]
     public void A_cancelled_clean_deletes_nothing()
     {
-        using var t = new TempTree();
+        using var t = InProfile();
         var target = t.Dir("cache");
         t.File("cache/a.bin", 100);
         t.File("cache/sub/b.bin", 100);

@@ -1,9 +1,11 @@
 namespace FastFolder.Tests;
 
-/// A folder of files made for one test in the temp folder, deleted afterwards.
-public sealed class TempTree : IDisposable
+/// A folder of files made for one test in the temp folder, or in the given folder, deleted afterwards.
+public sealed class TempTree(string? parent = null) : IDisposable
 {
-    public string Root { get; } = Directory.CreateTempSubdirectory("fastfolder-").FullName;
+    public string Root { get; } = parent is null
+        ? Directory.CreateTempSubdirectory("fastfolder-").FullName
+        : Directory.CreateDirectory(System.IO.Path.Combine(parent, "fastfolder-" + Guid.NewGuid().ToString("N"))).FullName;
 
     public string Path(string relative) => System.IO.Path.Combine(Root, relative);
 
