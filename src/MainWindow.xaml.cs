@@ -508,7 +508,7 @@ public partial class MainWindow : Window
         ChangeGrid.ItemsSource = report.Rows.Select(c => new ChangeRow { Change = c, RootName = rootName }).ToList();
         ChangeSummary.Text =
             $"{(report.DeltaTotal >= 0 ? "+" : "−")}{Format.Bytes(Math.Abs(report.DeltaTotal))} from " +
-            $"{Format.Date(report.Before.TakenAt)} to {Format.Date(report.After.TakenAt)}: " +
+            $"{Format.Timestamp(report.Before.TakenAt)} to {Format.Timestamp(report.After.TakenAt)}: " +
             $"{report.Grown} grown, {report.Shrunk} shrunk, {report.Added} new, {report.Removed} removed" +
             (report.Truncated ? $"   showing {Format.Count(report.Rows.Count)} of {Format.Count(report.TotalChanges)} changes" : "") +
             (report.SameRoot ? "" : $"\nWarning: these measure two different folders, {report.Before.RootPath} and {report.After.RootPath}.");

@@ -415,7 +415,7 @@ public sealed class MeasurementRow
 
     public string Root => Info.RootPath;
     public string Machine => Info.FromThisPc ? Info.Machine + " (this PC)" : Info.Machine;
-    public string Taken => Format.Date(Info.TakenAt);
+    public string Taken => Format.Timestamp(Info.TakenAt);
     public string Size => Format.Bytes(Info.TotalSize);
     public string Files => Format.Count(Info.TotalFiles);
     public string FileSize => Format.Bytes(Info.FileSize);
