@@ -273,6 +273,15 @@ public static class CleanupAnalyzer
                 var m = new FolderScanner().Scan(location, ct);
                 bytes += m.Root.TotalSize;
                 files += m.Root.TotalFiles;
+                // Files that cleaning keeps for being newer than the item's limit free nothing, so
+                // they are taken off again. Links are not entered, as in the scan.
+                if (item.KeepNewerThanDays > 0)
+                {
+                    var keepFrom = DateTime.Now.AddDays(-item.KeepNewerThanDays);
+                    var all = new EnumerationOptions { RecurseSubdirectories = true, AttributesToSkip = FileAttributes.ReparsePoint };
+                    foreach (var f in new DirectoryInfo(location).EnumerateFiles("*", all))
+                        if (f.LastWriteTime >= keepFrom) { bytes -= f.Length; files--; }
+                }
                 // Partial means some folder could not be read, so the size shown is a lower bound.
                 if (m.DeniedFolders > 0 || m.Root.Denied) partial = true;
             }
