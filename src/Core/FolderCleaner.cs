@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.ServiceProcess;
-using System.Windows;
 using Microsoft.Win32;
 
 namespace FastFolder.Core;
