@@ -47,7 +47,7 @@ public sealed class FolderRow : ObservableRow
     public double Share { get; init; }
     public long Files { get; init; }
     public long Folders { get; init; }
-    public System.DateTime Modified { get; init; }
+    public DateTime Modified { get; init; }
 
     /// <summary>Short extra note — "access denied", "on another drive".</summary>
     public string Note { get; init; } = "";
@@ -94,8 +94,8 @@ public sealed class FolderRow : ObservableRow
     /// <summary>
     /// Both flags must hold for the bar to show; either one on its own hides it.
     /// </summary>
-    public System.Windows.Visibility BarVisibility =>
-        (!ShowBar || !SizeKnown) ? System.Windows.Visibility.Collapsed : System.Windows.Visibility.Visible;
+    public Visibility BarVisibility =>
+        (!ShowBar || !SizeKnown) ? Visibility.Collapsed : Visibility.Visible;
 }
 
 public sealed class FileRow : ObservableRow
@@ -104,7 +104,7 @@ public sealed class FileRow : ObservableRow
     public required string Directory { get; init; }
     public long Size { get; init; }
     public double Share { get; init; }
-    public System.DateTime Modified { get; init; }
+    public DateTime Modified { get; init; }
 
     public string FullPath => Path.Combine(Directory, Name);
     public string SizeText => Format.Bytes(Size);
@@ -114,7 +114,7 @@ public sealed class FileRow : ObservableRow
     /// The age is worked out against the clock each time the binding reads it, so it goes stale
     /// until the row is bound again.
     /// </summary>
-    public string AgeText => Format.Age(Modified, System.DateTime.Now);
+    public string AgeText => Format.Age(Modified, DateTime.Now);
     public Brush BarBrush => Palette.ForShare(Share);
 }
 
@@ -154,7 +154,7 @@ public sealed class DuplicateRow
     public required string Directory { get; init; }
     public long Size { get; init; }
     public long Wasted { get; init; }
-    public System.DateTime Modified { get; init; }
+    public DateTime Modified { get; init; }
     public bool IsOldest { get; init; }
 
     public string FullPath => Path.Combine(Directory, Name);
@@ -252,7 +252,7 @@ public sealed class ChangeRow
     /// The sign and the magnitude are kept apart, so −2048 prints as "−" followed by the formatted
     /// 2048; Math.Abs would overflow on long.MinValue.
     /// </summary>
-    public string DeltaText => (Change.Delta >= 0 ? "+" : "−") + Format.Bytes(System.Math.Abs(Change.Delta));
+    public string DeltaText => (Change.Delta >= 0 ? "+" : "−") + Format.Bytes(Math.Abs(Change.Delta));
 
     public string KindText => Change.Kind switch
     {
@@ -284,7 +284,7 @@ public sealed class DriveRow
 
     /// <summary>The longest the panel waits on one drive's room to be measured. A drive
     /// still unread by then is listed as not responding.</summary>
-    public static readonly System.TimeSpan ProbeTimeout = System.TimeSpan.FromMilliseconds(1500);
+    public static readonly TimeSpan ProbeTimeout = TimeSpan.FromMilliseconds(1500);
 
     public long Used => Total - Free;
     /// <summary>
@@ -317,12 +317,10 @@ public sealed class DriveRow
 
         // Each drive is probed at once, so the whole panel waits no longer than the slowest probe,
         // capped by ProbeTimeout; drives that return null are dropped here.
-        var rows = (await Task.WhenAll(probes).ConfigureAwait(true))
+        return (await Task.WhenAll(probes).ConfigureAwait(true))
             .Where(r => r is not null)
             .Select(r => r!)
             .ToList();
-
-        return rows;
     }
 
     /// <summary>Measures one drive's room under its own deadline. A drive still unread
@@ -331,13 +329,13 @@ public sealed class DriveRow
     ///
     /// A failure in one drive's row does not stop the rest from being listed: the panel is
     /// one read across every drive.</summary>
-    private static async Task<DriveRow?> ProbeAsync(System.IO.DriveInfo drive)
+    private static async Task<DriveRow?> ProbeAsync(DriveInfo drive)
     {
         // Reading the root, name and type can throw on a bad drive, so they are taken before the
         // probe and kept for the timeout row.
         string root;
         string letter;
-        System.IO.DriveType type;
+        DriveType type;
         try
         {
             root = drive.RootDirectory.FullName;
@@ -371,7 +369,7 @@ public sealed class DriveRow
     ///
     /// A drive that has no disk in it, or that refuses the read, is left out of the panel
     /// altogether by returning null.</summary>
-    private static DriveRow? Probe(System.IO.DriveInfo drive, string root, string letter)
+    private static DriveRow? Probe(DriveInfo drive, string root, string letter)
     {
         try
         {
@@ -393,18 +391,18 @@ public sealed class DriveRow
                 Free = drive.TotalFreeSpace,
             };
         }
-        catch (System.IO.IOException) { return null; }
-        catch (System.UnauthorizedAccessException) { return null; }
+        catch (IOException) { return null; }
+        catch (UnauthorizedAccessException) { return null; }
         catch (Exception) { return null; }
     }
 
-    private static System.IO.DriveInfo[] SafeGetDrives()
+    private static DriveInfo[] SafeGetDrives()
     {
         // If listing the drives fails, an empty panel is shown instead of letting the exception
         // reach the caller.
-        try { return System.IO.DriveInfo.GetDrives(); }
-        catch (System.IO.IOException) { return System.Array.Empty<System.IO.DriveInfo>(); }
-        catch (System.UnauthorizedAccessException) { return System.Array.Empty<System.IO.DriveInfo>(); }
+        try { return DriveInfo.GetDrives(); }
+        catch (IOException) { return Array.Empty<DriveInfo>(); }
+        catch (UnauthorizedAccessException) { return Array.Empty<DriveInfo>(); }
     }
 }
 
