@@ -71,7 +71,7 @@ public static class Updater
             catch { }
         }
 
-        var latest = System.Version.TryParse(manifest.Version, out var v) ? v : null;
+        var latest = Version.TryParse(manifest.Version, out var v) ? v : null;
         return new UpdateCheckResult { Available = latest > current, Latest = latest, Manifest = manifest };
     }
 

@@ -28,8 +28,8 @@ public sealed class TreemapControl : FrameworkElement
     private Block? _hover;
     private readonly List<Block> _blocks = new();
 
-    public event System.Action<FolderNode>? NodeActivated;
-    public event System.Action<string>? OpenRequested;
+    public event Action<FolderNode>? NodeActivated;
+    public event Action<string>? OpenRequested;
 
     public FolderNode? Root
     {
@@ -85,7 +85,7 @@ public sealed class TreemapControl : FrameworkElement
 
         items.Sort((a, b) => b.Size.CompareTo(a.Size));
 
-        var bounds = new Rect(Pad, Pad, System.Math.Max(0, w - Pad * 2), System.Math.Max(0, h - Pad * 2));
+        var bounds = new Rect(Pad, Pad, Math.Max(0, w - Pad * 2), Math.Max(0, h - Pad * 2));
         var rects = Squarify(items.Select(i => (double)i.Size).ToList(), bounds);
 
         var labelBrush = new SolidColorBrush(Color.FromRgb(11, 18, 32));
@@ -123,7 +123,7 @@ public sealed class TreemapControl : FrameworkElement
             DrawLabel(dc, rect, name, Format.Bytes(size), labelBrush, header: true);
 
             // Second level: squarify the grandchildren into the block below the header.
-            var inner = new Rect(rect.X + Pad, rect.Y + HeaderHeight + Pad, System.Math.Max(0, rect.Width - Pad * 2), System.Math.Max(0, rect.Height - HeaderHeight - Pad * 2));
+            var inner = new Rect(rect.X + Pad, rect.Y + HeaderHeight + Pad, Math.Max(0, rect.Width - Pad * 2), Math.Max(0, rect.Height - HeaderHeight - Pad * 2));
             // At most 40 grandchildren are laid out per block, taken in the order Children holds
             // them, with the files slice appended after.
             var grand = node.Children.Where(c => c.TotalSize > 0).Take(40).ToList();
@@ -175,7 +175,7 @@ public sealed class TreemapControl : FrameworkElement
         border.Freeze();
         // The half-pixel offset with one pixel shrink keeps the one-pixel border on device pixels
         // inside the block.
-        dc.DrawRectangle(fill, border, new Rect(r.X + 0.5, r.Y + 0.5, System.Math.Max(0, r.Width - 1), System.Math.Max(0, r.Height - 1)));
+        dc.DrawRectangle(fill, border, new Rect(r.X + 0.5, r.Y + 0.5, Math.Max(0, r.Width - 1), Math.Max(0, r.Height - 1)));
     }
 
     private void DrawLabel(DrawingContext dc, Rect r, string name, string size, Brush ink, bool header)
@@ -191,7 +191,7 @@ public sealed class TreemapControl : FrameworkElement
         dc.PushClip(new RectangleGeometry(r));
         if (header)
         {
-            var nameText = Text(name, 12, FontWeights.SemiBold, ink, System.Math.Max(20, maxWidth - sizeText.Width - 8));
+            var nameText = Text(name, 12, FontWeights.SemiBold, ink, Math.Max(20, maxWidth - sizeText.Width - 8));
             dc.DrawText(nameText, new Point(r.X + 5, y));
             // The size is drawn in the header only when name, size and a header height's worth of
             // gap fit across the block.
@@ -216,11 +216,11 @@ public sealed class TreemapControl : FrameworkElement
         new(s, System.Globalization.CultureInfo.InvariantCulture, FlowDirection.LeftToRight,
             new Typeface(new FontFamily("Segoe UI"), FontStyles.Normal, weight, FontStretches.Normal),
             size, brush, VisualTreeHelper.GetDpi(this).PixelsPerDip)
-        { MaxTextWidth = System.Math.Max(1, maxWidth), MaxLineCount = 1, Trimming = TextTrimming.CharacterEllipsis };
+        { MaxTextWidth = Math.Max(1, maxWidth), MaxLineCount = 1, Trimming = TextTrimming.CharacterEllipsis };
 
     private void DrawCentred(DrawingContext dc, string s, double w, double h, Brush brush, double size)
     {
-        var t = Text(s, size, FontWeights.Normal, brush, System.Math.Max(1, w - 20));
+        var t = Text(s, size, FontWeights.Normal, brush, Math.Max(1, w - 20));
         dc.DrawText(t, new Point((w - t.Width) / 2, (h - t.Height) / 2));
     }
 
@@ -259,7 +259,7 @@ public sealed class TreemapControl : FrameworkElement
 
         for (var i = 0; i < areas.Count; i++)
         {
-            var side = System.Math.Min(remaining.Width, remaining.Height);
+            var side = Math.Min(remaining.Width, remaining.Height);
             // A new item joins the current row only if it leaves the worst aspect ratio no worse;
             // otherwise the row is fixed and a fresh row starts with this item.
             if (row.Count == 0 || Worst(row, rowSum + areas[i], areas, side, areas[i]) <= Worst(row, rowSum, areas, side, null))
@@ -292,8 +292,8 @@ public sealed class TreemapControl : FrameworkElement
         double max = extra ?? double.MinValue, min = extra ?? double.MaxValue;
         foreach (var i in row)
         {
-            max = System.Math.Max(max, areas[i]);
-            min = System.Math.Min(min, areas[i]);
+            max = Math.Max(max, areas[i]);
+            min = Math.Min(min, areas[i]);
         }
         if (row.Count == 0 && extra is null)
         {
@@ -303,7 +303,7 @@ public sealed class TreemapControl : FrameworkElement
         var w2 = side * side;
         // Worst aspect ratio of the row laid along a side of length side. Example: areas 6 and 6
         // on side 4 give sum 12, so max(16*6/144, 144/(16*6)) = 1.5.
-        return System.Math.Max(w2 * max / s2, s2 / (w2 * min));
+        return Math.Max(w2 * max / s2, s2 / (w2 * min));
     }
 
     private static void LayoutRow(List<int> row, double rowSum, List<double> areas, ref Rect remaining, List<Rect> result)
@@ -315,7 +315,7 @@ public sealed class TreemapControl : FrameworkElement
         if (remaining.Width >= remaining.Height)
         {
             // Lay the row vertically along the left edge.
-            var colWidth = System.Math.Min(remaining.Width, rowSum / remaining.Height);
+            var colWidth = Math.Min(remaining.Width, rowSum / remaining.Height);
             double y = remaining.Y;
             foreach (var i in row)
             {
@@ -323,11 +323,11 @@ public sealed class TreemapControl : FrameworkElement
                 result[i] = new Rect(remaining.X, y, colWidth, cellH);
                 y += cellH;
             }
-            remaining = new Rect(remaining.X + colWidth, remaining.Y, System.Math.Max(0, remaining.Width - colWidth), remaining.Height);
+            remaining = new Rect(remaining.X + colWidth, remaining.Y, Math.Max(0, remaining.Width - colWidth), remaining.Height);
         }
         else
         {
-            var rowHeight = System.Math.Min(remaining.Height, rowSum / remaining.Width);
+            var rowHeight = Math.Min(remaining.Height, rowSum / remaining.Width);
             double x = remaining.X;
             foreach (var i in row)
             {
@@ -335,7 +335,7 @@ public sealed class TreemapControl : FrameworkElement
                 result[i] = new Rect(x, remaining.Y, cellW, rowHeight);
                 x += cellW;
             }
-            remaining = new Rect(remaining.X, remaining.Y + rowHeight, remaining.Width, System.Math.Max(0, remaining.Height - rowHeight));
+            remaining = new Rect(remaining.X, remaining.Y + rowHeight, remaining.Width, Math.Max(0, remaining.Height - rowHeight));
         }
     }
 
